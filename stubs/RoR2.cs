@@ -166,10 +166,7 @@ public class DynamicBone : MonoBehaviour
 {
     public enum FreezeAxis
     {
-        None,
-        X,
-        Y,
-        Z
+        None
     }
 
     public Transform m_Root;

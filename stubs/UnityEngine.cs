@@ -228,7 +228,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off,
         On
     }
 }
