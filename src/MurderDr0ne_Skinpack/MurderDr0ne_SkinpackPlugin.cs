@@ -168,7 +168,7 @@ namespace MurderDr0ne_Skinpack
 
         private static void LoadMaterialsWithReplacedShader(string shaderPath, params string[] materialPaths)
         {
-            Shader shader = Addressables.LoadAssetAsync<Shader>((object)shaderPath).WaitForCompletion();
+            Shader shader = Addressables.LoadAssetAsync<Shader>(shaderPath).WaitForCompletion();
             foreach (string materialPath in materialPaths)
             {
                 Material material = assetBundle.LoadAsset<Material>(materialPath);
