@@ -191,6 +191,11 @@ namespace UnityEngine
             this.y = y;
             this.z = z;
         }
+
+        public static Vector3 zero
+        {
+            get { return new Vector3(0f, 0f, 0f); }
+        }
     }
 
     // Reads the placeholder bundle: one asset path a line, '#' lines are comments. Each asset is a blank object named after its file.

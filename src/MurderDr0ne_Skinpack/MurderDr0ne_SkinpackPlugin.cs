@@ -139,9 +139,9 @@ namespace MurderDr0ne_Skinpack
 
             private void InitializeDynamicBones()
             {
-                MurderDroneJCap_SkinDefheadAddonModification.dynamicBoneData = new RuneFoxMods.DynamicSkins.DynamicBoneData("headAddon", 0.63f, null, 0.368f, null, 0.281f, null, 0f, null, 0f, null, 0f, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f), new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>(), new List<string>(), DynamicBone.FreezeAxis.None);
-                MurderDroneJCap_SkinDeftail01Modification.dynamicBoneData = new RuneFoxMods.DynamicSkins.DynamicBoneData("tail01", 0.816f, null, 0.32f, null, 0.187f, null, 0.07f, null, 0f, null, 0f, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f), new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>(), new List<string>(), DynamicBone.FreezeAxis.None);
-                MurderDroneVHuntress_SkinDefTail01Modification.dynamicBoneData = new RuneFoxMods.DynamicSkins.DynamicBoneData("Tail01", 0.431f, null, 0.242f, null, 0.1f, null, 0f, null, 0f, null, 0f, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f), new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>(), new List<string>(), DynamicBone.FreezeAxis.None);
+                MurderDroneJCap_SkinDefheadAddonModification.dynamicBoneData = new RuneFoxMods.DynamicSkins.DynamicBoneData("headAddon", 0.63f, null, 0.368f, null, 0.281f, null, 0f, null, 0f, null, 0f, Vector3.zero, Vector3.zero, Vector3.zero, new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>(), new List<string>(), DynamicBone.FreezeAxis.None);
+                MurderDroneJCap_SkinDeftail01Modification.dynamicBoneData = new RuneFoxMods.DynamicSkins.DynamicBoneData("tail01", 0.816f, null, 0.32f, null, 0.187f, null, 0.07f, null, 0f, null, 0f, Vector3.zero, Vector3.zero, Vector3.zero, new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>(), new List<string>(), DynamicBone.FreezeAxis.None);
+                MurderDroneVHuntress_SkinDefTail01Modification.dynamicBoneData = new RuneFoxMods.DynamicSkins.DynamicBoneData("Tail01", 0.431f, null, 0.242f, null, 0.1f, null, 0f, null, 0f, null, 0f, Vector3.zero, Vector3.zero, Vector3.zero, new List<RuneFoxMods.DynamicSkins.DynamicBoneColliderData>(), new List<string>(), DynamicBone.FreezeAxis.None);
             }
 
             private void AddModificationsToList()
